@@ -1,0 +1,19 @@
+using BluOSWindowsTools.Extensions;
+using BluOSWindowsTools.Infrastructure.Logging;
+using BluOSWindowsTools.Models;
+using BluOSWindowsTools.Models.SettingsConfig;
+using BluOSWindowsTools.Services.Music;
+using BluOSWindowsTools.Services.Settings;
+using BluOSWindowsTools.ViewModels;
+using Blu4Net;
+
+namespace BluOSWindowsTools.Services.PlayerOrchestration;
+
+/// <summary>
+/// ErrorMessage is only meaningful when Success is false.
+/// </summary>
+public class PlayerDiscoveryEventArgs(bool success, string? errorMessage = null) : EventArgs()
+{
+    public bool Success { get; } = success;
+    public string? ErrorMessage { get; } = errorMessage;
+}
