@@ -17,7 +17,7 @@ namespace BluOSWindowsTools
 {
     public partial class MainWindow : Window
     {
-        private const string SelectedAmplifierKey = "SelectedAmplifierName";
+        internal const string SelectedAmplifierKey = "SelectedAmplifierName";
         private readonly IHotkeysService _hotkeyService;
         private readonly IPlayerOrchestrationService _playerOrchestrationService;
         private readonly ISpotifyService _spotifyService;
@@ -146,7 +146,7 @@ namespace BluOSWindowsTools
             return null;
         }
 
-        private static string GetSettingsFilePath()
+        internal static string GetSettingsFilePath()
         {
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
 
 namespace BluOSWindowsTools
 {
@@ -26,8 +28,24 @@ namespace BluOSWindowsTools
 
         public event EventHandler? SplashCompleted;
 
+        /// <summary>
+        /// Each note floats up and down, forever, the second out of step with the first.
+        /// </summary>
         private void StartAnimations()
         {
+            var easing = new SineEase { EasingMode = EasingMode.EaseInOut };
+            FloatingNote1Transform.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, -12, TimeSpan.FromSeconds(1.5))
+            {
+                AutoReverse = true,
+                RepeatBehavior = RepeatBehavior.Forever,
+                EasingFunction = easing
+            });
+            FloatingNote2Transform.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(0, 12, TimeSpan.FromSeconds(1.2))
+            {
+                AutoReverse = true,
+                RepeatBehavior = RepeatBehavior.Forever,
+                EasingFunction = easing
+            });
         }
 
         private void OnTimerTick(object? sender, EventArgs e)

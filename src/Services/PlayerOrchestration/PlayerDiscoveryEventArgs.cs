@@ -1,10 +1,3 @@
-using BluOSWindowsTools.Extensions;
-using BluOSWindowsTools.Infrastructure.Logging;
-using BluOSWindowsTools.Models;
-using BluOSWindowsTools.Models.SettingsConfig;
-using BluOSWindowsTools.Services.Music;
-using BluOSWindowsTools.Services.Settings;
-using BluOSWindowsTools.ViewModels;
 using Blu4Net;
 
 namespace BluOSWindowsTools.Services.PlayerOrchestration;

@@ -46,8 +46,8 @@ public interface ISpotifyService
     /// <summary>
     /// Likes the current song on Spotify
     /// </summary>
-    /// <returns>Tuple with success status and track name</returns>
-    Task<(bool Success, string TrackName)> LikeCurrentSongAsync();
+    /// <returns>Tuple with success status and a message</returns>
+    Task<(bool success, string message)> LikeCurrentSongAsync();
 
     /// <summary>
     /// Gets current track information from Spotify

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using BluOSWindowsTools.Infrastructure.Logging;
 using BluOSWindowsTools.Services.Secrets;
 
 namespace BluOSWindowsTools.Services.Spotify;

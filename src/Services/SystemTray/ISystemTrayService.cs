@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
 
 namespace BluOSWindowsTools.Services.SystemTray;
 

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using BluOSWindowsTools.Utilities;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace BluOSWindowsTools.Services.SystemTray;
 
@@ -87,6 +87,7 @@ internal class SystemTrayService : ISystemTrayService, IDisposable
             contextMenu.Items.Add(exitItem);
             
             _trayIcon.ContextMenu = contextMenu;
+            _trayIcon.ForceCreate();
         }
         catch (Exception)
         {
