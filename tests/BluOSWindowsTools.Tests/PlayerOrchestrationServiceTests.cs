@@ -67,6 +67,7 @@ public class PlayerOrchestrationServiceTests : IDisposable
 
         var down = await NextVolumeChange(_service.DecreaseVolumeAsync);
         Assert.Equal(start.Decibel, down.Decibel);
+        // Both stand-ins start at the same level; the one not selected never moves.
         Assert.Equal(start.Decibel, _livingRoom.Decibel);
         Assert.Empty(_errors);
     }
