@@ -1,6 +1,6 @@
-// Stand-in for a BluOS amplifier (a device), not a player: serves /SyncStatus and /Volume (read,
-// change by db=, long poll with etag) on 127.0.0.1 on a free port and advertises _musc._tcp by
-// mDNS under its name.
+// Stand-in for a BluOS amplifier (a device), for trying the program and for the tests: serves
+// /SyncStatus and /Volume (read, change by db=, long poll with etag) on 127.0.0.1 on a free port
+// and advertises _musc._tcp by mDNS under its name.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
