@@ -87,7 +87,7 @@ internal class SystemTrayService : ISystemTrayService, IDisposable
             contextMenu.Items.Add(exitItem);
             
             _trayIcon.ContextMenu = contextMenu;
-            _trayIcon.ForceCreate();
+            _trayIcon.ForceCreate(enablesEfficiencyMode: false);
         }
         catch (Exception)
         {
