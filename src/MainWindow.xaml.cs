@@ -234,7 +234,7 @@ namespace BluOSWindowsTools
                 {
                     // Awaiting the inner task keeps the loading card visible until the volume has
                     // been read.
-                    await Dispatcher.InvokeAsync(async () => await ShowConnectedAmplifier());
+                    await Dispatcher.InvokeAsync(ShowConnectedAmplifier).Task.Unwrap();
                 }
                 else
                 {

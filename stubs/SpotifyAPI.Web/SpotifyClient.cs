@@ -8,11 +8,22 @@ using System.Text.Json.Serialization;
 namespace SpotifyAPI.Web;
 
 /// <summary>
-/// Thrown for a non-2xx answer, with the server's message.
+/// The status of the answer an APIException came from.
 /// </summary>
-public class APIException(string message) : Exception(message)
+public interface IResponse
 {
+    HttpStatusCode StatusCode { get; }
 }
+
+/// <summary>
+/// Thrown for a non-2xx answer, with the server's message and the answer's status.
+/// </summary>
+public class APIException(string message, IResponse? response = null) : Exception(message)
+{
+    public IResponse? Response { get; } = response;
+}
+
+internal record SpotifyResponse(HttpStatusCode StatusCode) : IResponse;
 
 public class SpotifyClientConfig
 {
@@ -215,7 +226,8 @@ internal static class SpotifyHttp
         var body = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            throw new APIException(ErrorMessage(body) ?? $"{(int)response.StatusCode} {response.ReasonPhrase}");
+            throw new APIException(ErrorMessage(body) ?? $"{(int)response.StatusCode} {response.ReasonPhrase}",
+                new SpotifyResponse(response.StatusCode));
         }
 
         return response.StatusCode == HttpStatusCode.NoContent || body.Length == 0

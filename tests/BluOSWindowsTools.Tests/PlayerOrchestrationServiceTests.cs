@@ -1,6 +1,8 @@
+using System.Net;
 using Blu4Net;
 using BluOSPlayer;
 using BluOSWindowsTools.Services.PlayerOrchestration;
+using Makaretu.Dns;
 using Xunit;
 
 namespace BluOSWindowsTools.Tests;
@@ -31,8 +33,14 @@ public class PlayerOrchestrationServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task DiscoverPlayersAsync_finds_both_players()
+    public async Task DiscoverPlayersAsync_finds_both_players_and_leaves_out_an_unreachable_one()
     {
+        // A third player, advertised but refusing connections: nothing listens on port 9 here.
+        using var mdns = new MulticastService();
+        using var garage = new ServiceDiscovery(mdns);
+        garage.Advertise(new ServiceProfile("Garage", "_musc._tcp", 9, [IPAddress.Loopback]));
+        mdns.Start();
+
         var completed = await Discover();
 
         Assert.True(completed.Success, completed.ErrorMessage);

@@ -71,6 +71,8 @@ public class SpotifySignInTests : IAsyncLifetime
         var track = new TaskCompletionSource<CurrentTrackInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
         _service.CurrentTrackChanged += (_, current) => { if (current != null) track.TrySetResult(current); };
 
+        // Asked a second time before the first browser came back: the sign-in starts over.
+        await _service.StartLoginAsync();
         await SignIn();
 
         var tokens = _store.Get<SpotifyTokens>(TokensName);
@@ -104,7 +106,7 @@ public class SpotifySignInTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Restore_refreshes_expired_tokens_clears_refused_ones_and_disconnect_signs_out()
+    public async Task Restore_refreshes_expired_tokens_keeps_them_offline_clears_refused_ones_and_disconnect_signs_out()
     {
         var changes = new List<bool>();
         _service.AuthenticationChanged += (_, isAuthenticated) => changes.Add(isAuthenticated);
@@ -119,6 +121,14 @@ public class SpotifySignInTests : IAsyncLifetime
         _service.ClearTokens();
         Assert.False(_service.IsAuthenticated);
         Assert.Equal([true, false], changes);
+
+        // Offline: the stored login stays for the next start.
+        StoreExpiredTokens("kept-refresh");
+        await _server.DisposeAsync();
+        Assert.False(await _service.TryRestoreSessionAsync());
+        Assert.False(_service.IsAuthenticated);
+        Assert.Equal("kept-refresh", _store.Get<SpotifyTokens?>(TokensName)?.RefreshToken);
+        _server = await TestWebServer.StartAsync();
 
         StoreExpiredTokens("refused-refresh");
         Assert.False(await _service.TryRestoreSessionAsync());

@@ -164,6 +164,9 @@ public class HotkeysService : IHotkeysService
 
         if (action.HasValue)
         {
+            // Marked as handled before the first await, while the window procedure still reads it.
+            e.Handled = true;
+
             // Execute the hotkey action
             switch (action.Value)
             {
@@ -177,9 +180,6 @@ public class HotkeysService : IHotkeysService
                     await _spotifyService.LikeCurrentSongAsync();
                     break;
             }
-            
-            // Mark as handled to prevent further processing
-            e.Handled = true;
         }
     }
 

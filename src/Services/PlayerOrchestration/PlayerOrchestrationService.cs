@@ -48,13 +48,19 @@ public class PlayerOrchestrationService : IPlayerOrchestrationService
             Players.Clear();
             foreach (var endpoint in endpoints)
             {
-                // Players are connected one at a time, and a single failed connection aborts the
-                // rest and reports the whole discovery as failed.
-                var player = await BluPlayer.Connect(
-                    endpoint,
-                    System.Threading.Thread.CurrentThread.CurrentUICulture
-                );
-                Players.Add(player);
+                // Players are connected one at a time; one that cannot be reached is left out and
+                // the rest are still connected.
+                try
+                {
+                    var player = await BluPlayer.Connect(
+                        endpoint,
+                        System.Threading.Thread.CurrentThread.CurrentUICulture
+                    );
+                    Players.Add(player);
+                }
+                catch (Exception)
+                {
+                }
             }
             
             DiscoveryCompleted?.Invoke(this, new PlayerDiscoveryEventArgs(true));

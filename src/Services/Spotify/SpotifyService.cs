@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Text.Json;
 using System.Threading.Tasks;
 using BluOSWindowsTools.Services.Secrets;
@@ -107,22 +108,28 @@ internal class SpotifyService : ISpotifyService
             StartPolling();
             return true;
         }
-        catch (SpotifyAPI.Web.APIException)
+        catch (SpotifyAPI.Web.APIException ex) when (ex.Response is not { StatusCode: >= HttpStatusCode.InternalServerError })
         {
+            // A refusal clears the stored login; a server error (5xx) goes on to the catch below.
             ClearTokens();
             return false;
         }
         catch (Exception)
         {
-            // Any failure, network errors included, clears the stored login, so the user must sign
-            // in again.
-            ClearTokens();
+            // A network or server failure keeps the stored login, so the next start can restore it.
+            _spotify = null;
             return false;
         }
     }
 
     public async Task StartLoginAsync()
     {
+        // A sign-in still waiting for its callback is stopped first, so the port is free again.
+        if (_server != null)
+        {
+            await _server.Stop();
+        }
+
         // The port has to match the one in RedirectUri, or the callback never arrives.
         _server = new EmbedIOAuthServer(RedirectUri, 5000);
         await _server.Start();

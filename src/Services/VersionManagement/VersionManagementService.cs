@@ -102,13 +102,13 @@ internal class VersionManagementService : IVersionManagementService
     }
 
     /// <summary>
-    /// "1.4.2+abc" becomes "1.4.2". A '+' at index 0 is left in place, so that string then fails to
-    /// parse.
+    /// "1.4.2+abc" and "1.4.2-beta" become "1.4.2". A '+' or '-' at index 0 is left in place, so
+    /// that string then fails to parse.
     /// </summary>
     private static string CleanVersion(string version)
     {
-        // Remove build metadata (everything after +)
-        var plusIndex = version.IndexOf('+');
+        // Remove build metadata and pre-release suffix (everything after + or -)
+        var plusIndex = version.IndexOfAny(['+', '-']);
         if (plusIndex > 0)
         {
             version = version.Substring(0, plusIndex);
